@@ -2,10 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading.Tasks;
 using System.Xml;
 using Microsoft.Win32;
 using Xunit;
+
+// The tests share the registry, AppData and the temp folder.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace BelnoTro.Sherlock.Tests {
 	/// <summary>
@@ -41,6 +46,26 @@ namespace BelnoTro.Sherlock.Tests {
 			registryValueNames.Add(name);
 		}
 
+		private static HttpListener StartListener(out string url) {
+			var probe = new TcpListener(IPAddress.Loopback, 0);
+			probe.Start();
+			url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+			probe.Stop();
+			var listener = new HttpListener();
+			listener.Prefixes.Add(url);
+			listener.Start();
+			return listener;
+		}
+
+		/// <summary>
+		/// Answers the next request with the status that its path gets.
+		/// </summary>
+		private static Task ReplyOnce(HttpListener listener, Func<string, int> statusOfPath) =>
+			listener.GetContextAsync().ContinueWith(t => {
+				t.Result.Response.StatusCode = statusOfPath(t.Result.Request.Url.AbsolutePath);
+				t.Result.Response.Close();
+			});
+
 		[Fact]
 		public void ConstructionDerivesTheVersionAndMakesTheAppDataFolders() {
 			Assert.Equal(18, config.NavisVersionNumber);
@@ -60,15 +85,15 @@ namespace BelnoTro.Sherlock.Tests {
 
 		[Fact]
 		public async Task ReleaseLocationTakesTheTrackOfAUrlOnlyWhenItsReleasesAnswers() {
-			using (var listener = TestSupport.StartListener(out var url)) {
+			using (var listener = StartListener(out var url)) {
 				SetRegistryValue(SherlockYearSpecificRegistryKeyNames.ReleaseUri, url);
 				SetRegistryValue(SherlockYearSpecificRegistryKeyNames.UpdateTrack, "Beta");
 
-				var reply = TestSupport.ReplyOnce(listener, path => path.EndsWith("/beta/RELEASES") ? 200 : 500);
+				var reply = ReplyOnce(listener, path => path.EndsWith("/beta/RELEASES") ? 200 : 500);
 				Assert.EndsWith("/beta", config.ReleaseLocation);
 				await reply;
 
-				reply = TestSupport.ReplyOnce(listener, path => 404);
+				reply = ReplyOnce(listener, path => 404);
 				Assert.Equal(DefaultReleaseLocation, config.ReleaseLocation);
 				await reply;
 			}
