@@ -36,7 +36,7 @@ namespace Squirrel {
 		/// </summary>
 		public Task<UpdateInfo> CheckForUpdate() => Task.Run(() => {
 			var available = ReleaseEntry.ParseReleaseFile(Encoding.UTF8.GetString(Fetch("RELEASES")));
-			var newestApplied = AppliedReleases().Select(r => r.Version).Max();
+			var newestApplied = NewestAppliedVersion();
 			return new UpdateInfo {
 				ReleasesToApply = available.Where(r => newestApplied == null || r.Version > newestApplied)
 					.OrderBy(r => r.Version).ToList()
@@ -86,7 +86,7 @@ namespace Squirrel {
 			var keyPath = Path.Combine("Software", "Microsoft", "Windows", "CurrentVersion", "Uninstall", name);
 			using (var key = Registry.CurrentUser.CreateSubKey(keyPath)) {
 				key.SetValue("DisplayName", name);
-				key.SetValue("DisplayVersion", AppliedReleases().Select(r => r.Version).Max().ToString());
+				key.SetValue("DisplayVersion", NewestAppliedVersion().ToString());
 				key.SetValue("InstallLocation", rootDirectory);
 			}
 		});
@@ -94,9 +94,12 @@ namespace Squirrel {
 		public void Dispose() {
 		}
 
-		private List<ReleaseEntry> AppliedReleases() => File.Exists(LocalReleasesFile)
-			? ReleaseEntry.ParseReleaseFile(File.ReadAllText(LocalReleasesFile))
-			: new List<ReleaseEntry>();
+		/// <summary>
+		/// The newest version recorded in root/packages/RELEASES; null when nothing was applied yet.
+		/// </summary>
+		private SemanticVersion NewestAppliedVersion() => File.Exists(LocalReleasesFile)
+			? ReleaseEntry.ParseReleaseFile(File.ReadAllText(LocalReleasesFile)).Select(r => r.Version).Max()
+			: null;
 
 		/// <summary>
 		/// The location is an http(s) URL or a local folder; WebClient reads both.
