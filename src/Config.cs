@@ -242,7 +242,7 @@ namespace BelnoTro.Sherlock {
 				Uri thisIsIt;
 				if (Uri.TryCreate(url, UriKind.Absolute, out thisIsIt)) {
 					if (thisIsIt.IsFile) {
-						if (Directory.Exists(url)) {
+						if (Directory.Exists(thisIsIt.LocalPath)) {
 							Logger.Information(@"Release URI is pointing to a local folder {uri}", url);
 							return url;
 						}
@@ -263,7 +263,7 @@ namespace BelnoTro.Sherlock {
 			// A track other than "Stable" becomes a lower-case subfolder, so "Beta" gives
 			// ".../beta".
 			if (!string.IsNullOrWhiteSpace(updateTrack) && updateTrack != "Stable") {
-				builder.Path = builder.Path + @"/" + updateTrack.ToLower();
+				builder.Path = builder.Path.TrimEnd('/') + @"/" + updateTrack.ToLower();
 			}
 
 				var releaseUri = builder.Uri;
@@ -443,9 +443,17 @@ namespace BelnoTro.Sherlock {
 			var listProcesses = new List<Process>();
 
 			for (int i = 0; i < processCollection.Length; i++) {
-				if (processCollection[i].MainModule.FileVersionInfo.FileMajorPart == NavisVersionNumber) {
-					listProcesses.Add(processCollection[i]);
+				try {
+					if (processCollection[i].MainModule.FileVersionInfo.FileMajorPart == NavisVersionNumber) {
+						listProcesses.Add(processCollection[i]);
+						continue;
+					}
 				}
+				catch (Exception) {
+					// A process whose main module can't be read, another user's or one that has
+					// exited, is left out.
+				}
+				processCollection[i].Dispose();
 			}
 
 			return listProcesses;
@@ -457,16 +465,17 @@ namespace BelnoTro.Sherlock {
 		/// </summary>
 		private bool CheckForReleasesFile(Uri uriToCheck) {
 			var builder = new UriBuilder(uriToCheck);
-			builder.Path = builder.Path + "/RELEASES";
+			builder.Path = builder.Path.TrimEnd('/') + "/RELEASES";
 			var request = (HttpWebRequest)WebRequest.Create(builder.Uri);
-			var proxy = new WebProxy {
-				UseDefaultCredentials = true,
-			};
+			var proxy = WebRequest.GetSystemWebProxy();
+			proxy.Credentials = CredentialCache.DefaultCredentials;
 
 			request.Proxy = proxy;
 
 			try {
-				return ((HttpWebResponse)request.GetResponse()).StatusCode == HttpStatusCode.OK;
+				using (var response = (HttpWebResponse)request.GetResponse()) {
+					return response.StatusCode == HttpStatusCode.OK;
+				}
 			}
 			catch (Exception ex) {
 				Logger.Error(ex, "Failed to get response from update server at URI {uri}", request.RequestUri);

@@ -49,10 +49,12 @@ namespace BelnoTro.Sherlock.Tests {
 		private static HttpListener StartListener(out string url) {
 			var probe = new TcpListener(IPAddress.Loopback, 0);
 			probe.Start();
-			url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+			var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+			url = $"http://127.0.0.1:{port}/";
 			probe.Stop();
 			var listener = new HttpListener();
-			listener.Prefixes.Add(url);
+			// Any host, so that it also answers as the proxy.
+			listener.Prefixes.Add($"http://*:{port}/");
 			listener.Start();
 			return listener;
 		}
@@ -96,6 +98,18 @@ namespace BelnoTro.Sherlock.Tests {
 				reply = ReplyOnce(listener, path => 404);
 				Assert.Equal(DefaultReleaseLocation, config.ReleaseLocation);
 				await reply;
+
+				// Behind the system's proxy, a location this machine can't reach directly is checked through it.
+				Environment.SetEnvironmentVariable("http_proxy", url);
+				try {
+					SetRegistryValue(SherlockYearSpecificRegistryKeyNames.ReleaseUri, "http://releases.invalid/");
+					reply = ReplyOnce(listener, path => path.EndsWith("/beta/RELEASES") ? 200 : 500);
+					Assert.StartsWith("http://releases.invalid/", config.ReleaseLocation);
+					await reply;
+				}
+				finally {
+					Environment.SetEnvironmentVariable("http_proxy", null);
+				}
 			}
 		}
 

@@ -58,8 +58,8 @@ namespace BelnoTro.Sherlock.Updater {
 					return;
 				}
 
-				// Only the first release in the applied list is logged as the version.
-				config.Logger.Information(@"Updated {User} {Computer} to {Version}", Environment.UserName, Environment.MachineName, squirrelTask.Result[0].Version);
+				// The applied list is oldest first, so its last release is the version now installed.
+				config.Logger.Information(@"Updated {User} {Computer} to {Version}", Environment.UserName, Environment.MachineName, squirrelTask.Result.Last().Version);
 			}	catch (Exception ex) {
 				config.Logger.Error(ex, @"Failed to update Sherlock, URI was {uri}", updateUri);
 			}
@@ -72,6 +72,7 @@ namespace BelnoTro.Sherlock.Updater {
 			// also waited for.
 			while (listProcesses.Count > 0) {
 				listProcesses[0].WaitForExit();
+				listProcesses.ForEach(p => p.Dispose());
 				listProcesses = config.GetRunningNavisworksProcesses();
 			}
 		}
@@ -110,10 +111,18 @@ namespace BelnoTro.Sherlock.Updater {
 			var processes = Process.GetProcessesByName(currentProcess.ProcessName);
 			var count = 0;
 			foreach (var i in processes) {
-				if (i.MainModule.FileName == currentProcess.MainModule.FileName) {
-					count++;
+				try {
+					if (i.MainModule.FileName == currentProcess.MainModule.FileName) {
+						count++;
+					}
 				}
+				catch (Exception) {
+					// A process whose main module can't be read, another user's or one that has
+					// exited, is not counted.
+				}
+				i.Dispose();
 			}
+			currentProcess.Dispose();
 
 			return count > 1;
 		}
