@@ -111,26 +111,26 @@ namespace BelnoTro.Sherlock {
 
 			// A fixed culture makes the "." in "18.0" parse the same way under every regional
 			// setting.
-			var invariantCulture = CultureInfo.CreateSpecificCulture("en-US");
-			if (!double.TryParse(NavisVersionNumberString, NumberStyles.Number, invariantCulture,
+			var enUsCulture = CultureInfo.CreateSpecificCulture("en-US");
+			if (!double.TryParse(NavisVersionNumberString, NumberStyles.Number, enUsCulture,
 				out var navisVersionAsDouble)) {
 				throw new ArgumentException("Failed to parse Navis version number: " + NavisVersionNumberString);
 			}
 			// The major part of the version is kept, so "18.0" becomes 18, which names the "v18"
 			// plugin folder and is compared with the host's file major version.
-			NavisVersionNumber = Convert.ToInt16(Math.Floor(navisVersionAsDouble), invariantCulture);
+			NavisVersionNumber = Convert.ToInt16(Math.Floor(navisVersionAsDouble), enUsCulture);
 
 			NavisPluginsFolder = System.IO.Path.Combine(appDataPath, @"Autodesk\ApplicationPlugins");
 
-			var regPath = System.IO.Path.Combine("SOFTWARE", "Autodesk\\Navisworks Manage x64", NavisVersionNumberString, "Location");
-			var regPath2 = System.IO.Path.Combine("SOFTWARE", "Autodesk\\Navisworks Manage", NavisVersionNumberString, "Location");
+			var x64RegPath = System.IO.Path.Combine("SOFTWARE", "Autodesk\\Navisworks Manage x64", NavisVersionNumberString, "Location");
+			var nonX64RegPath = System.IO.Path.Combine("SOFTWARE", "Autodesk\\Navisworks Manage", NavisVersionNumberString, "Location");
 
 			// The x64 registry key is tried first, then the key without the suffix; if neither
 			// holds a path, the folder is an empty string, never null.
-			using (var key = Registry.LocalMachine.OpenSubKey(regPath)) {
+			using (var key = Registry.LocalMachine.OpenSubKey(x64RegPath)) {
 				var pathValue = key?.GetValue("Path") as string;
 				if (pathValue == null) {
-					using (var regKey = Registry.LocalMachine.OpenSubKey(regPath2)) {
+					using (var regKey = Registry.LocalMachine.OpenSubKey(nonX64RegPath)) {
 						pathValue = regKey?.GetValue("Path") as string;
 					}
 				}
@@ -239,10 +239,10 @@ namespace BelnoTro.Sherlock {
 					updateTrack = key?.GetValue("UpdateTrack") as string;
 				}
 
-				Uri thisIsIt;
-				if (Uri.TryCreate(url, UriKind.Absolute, out thisIsIt)) {
-					if (thisIsIt.IsFile) {
-						if (Directory.Exists(thisIsIt.LocalPath)) {
+				Uri locationUri;
+				if (Uri.TryCreate(url, UriKind.Absolute, out locationUri)) {
+					if (locationUri.IsFile) {
+						if (Directory.Exists(locationUri.LocalPath)) {
 							Logger.Information(@"Release URI is pointing to a local folder {uri}", url);
 							return url;
 						}
@@ -288,16 +288,16 @@ namespace BelnoTro.Sherlock {
 
 			var di = new DirectoryInfo(SherlockTempFolderRoot);
 
-			foreach (var i in di.GetDirectories()) {
+			foreach (var directory in di.GetDirectories()) {
 				// The match is by substring, so any folder whose name contains the designation is
 				// removed.
-				if (i.Name.Contains(SherlockTempFolderDesignation)) {
+				if (directory.Name.Contains(SherlockTempFolderDesignation)) {
 					try {
-						Directory.Delete(i.FullName, true);
-						Logger.Information(@"Deleted directory {Directory}", i.FullName);
+						Directory.Delete(directory.FullName, true);
+						Logger.Information(@"Deleted directory {Directory}", directory.FullName);
 					}
 					catch (Exception ex) {
-						Logger.Debug(ex, "Failed to delete directory {Directory}", i.FullName);
+						Logger.Debug(ex, "Failed to delete directory {Directory}", directory.FullName);
 					}
 
 				}

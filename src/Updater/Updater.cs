@@ -110,9 +110,9 @@ namespace BelnoTro.Sherlock.Updater {
 			var currentProcess = Process.GetCurrentProcess();
 			var processes = Process.GetProcessesByName(currentProcess.ProcessName);
 			var count = 0;
-			foreach (var i in processes) {
+			foreach (var process in processes) {
 				try {
-					if (i.MainModule.FileName == currentProcess.MainModule.FileName) {
+					if (process.MainModule.FileName == currentProcess.MainModule.FileName) {
 						count++;
 					}
 				}
@@ -120,7 +120,7 @@ namespace BelnoTro.Sherlock.Updater {
 					// A process whose main module can't be read, another user's or one that has
 					// exited, is not counted.
 				}
-				i.Dispose();
+				process.Dispose();
 			}
 			currentProcess.Dispose();
 
