@@ -28,9 +28,8 @@ namespace BelnoTro.Sherlock {
 
 		public Config() {
 			var thisAssembly = Assembly.GetExecutingAssembly();
-			var product = ((AssemblyProductAttribute)Attribute.GetCustomAttribute(thisAssembly,
+			SherlockProductName = ((AssemblyProductAttribute)Attribute.GetCustomAttribute(thisAssembly,
 				typeof(AssemblyProductAttribute), false)).Product;
-			SherlockProductName = product;
 			SherlockAssemblyVersion = thisAssembly.GetName().Version.ToString();
 
 			// The product name has to end in a four-digit year; a name "Sherlock 2021" gives
@@ -377,7 +376,7 @@ namespace BelnoTro.Sherlock {
 					"/ApplicationPackage/Components[@Description='" + PackageContentsNodeDescription + "']");
 				if (node == null) {
 					var appPackageNode = xmlDoc.DocumentElement.SelectSingleNode("/ApplicationPackage");
-					var createdNode = (XmlElement)xmlDoc.CreateElement(string.Empty, "Components", string.Empty);
+					var createdNode = xmlDoc.CreateElement(string.Empty, "Components", string.Empty);
 					createdNode.SetAttribute("Description", PackageContentsNodeDescription ?? "");
 					createdNode.InnerXml = sherlockInnerXml;
 					appPackageNode.AppendChild(createdNode);
@@ -487,23 +486,23 @@ namespace BelnoTro.Sherlock {
 		private string GetNavisVersionFromYear(string year) {
 			switch (year) {
 				case "2015":
-					return $"12.0";
+					return "12.0";
 				case "2016":
-					return $"13.0";
+					return "13.0";
 				case "2017":
-					return $"14.0";
+					return "14.0";
 				case "2018":
-					return $"15.0";
+					return "15.0";
 				case "2019":
-					return $"16.0";
+					return "16.0";
 				case "2020":
-					return $"17.0";
+					return "17.0";
 				case "2021":
-					return $"18.0";
+					return "18.0";
 				case "2022":
-					return $"19.0";
+					return "19.0";
 				case "2023":
-					return $"20.0";
+					return "20.0";
 			}
 			// An empty string marks an unsupported year.
 			return string.Empty;
